@@ -72,10 +72,11 @@ internal static class Uninstall {
         DirectoryInfo hiddenDirectory = new DirectoryInfo(
             Path.GetDirectoryName(Application.ExecutablePath));
         // The parent's FullName has no trailing separator while GetTempPath ends with one, hence
-        // the TrimEnd; the target must also exist and must not be a reparse point.
+        // the TrimEnd of the directory separator; the target must also exist and must not be a
+        // reparse point.
         bool hiddenInTemporary = hiddenDirectory.Parent != null && string.Equals(
             hiddenDirectory.Parent.FullName,
-            Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\'),
+            Path.GetFullPath(Path.GetTempPath()).TrimEnd(Path.DirectorySeparatorChar),
             StringComparison.OrdinalIgnoreCase) && hiddenDirectory.Name.StartsWith(
             TemporaryPrefix, StringComparison.Ordinal) && target.Exists && (
             target.Attributes & FileAttributes.ReparsePoint) == 0;
