@@ -137,3 +137,33 @@ sealed class Session : IDisposable
         Process.Dispose();
     }
 }
+
+/// <summary>Builds of other versions, made from the payload with their own id and inventory.</summary>
+static class Builds
+{
+    internal static string Make(string installation, string id, string version, bool loaded = false)
+    {
+        var source = Path.Combine(Built.Root, "003_part", "obj", "Debug", "payload");
+        var build = Path.Combine(installation, id);
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(build, file.Substring(source.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
+        File.WriteAllText(Path.Combine(build, "version.txt"), version);
+        File.WriteAllText(Path.Combine(build, "build-id.txt"), id);
+        WriteInventory(build);
+        if (loaded) File.WriteAllText(Path.Combine(build, "startup-status.txt"), "loaded");
+        return build;
+    }
+
+    internal static void WriteInventory(string build)
+    {
+        using (var sha = System.Security.Cryptography.SHA256.Create())
+            File.WriteAllLines(Path.Combine(build, "installed-files.txt"), Directory.GetFiles(build, "*", SearchOption.AllDirectories)
+                .Where(file => Path.GetFileName(file) != "installed-files.txt")
+                .Select(file => BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant()
+                    + "\t" + file.Substring(build.Length + 1)));
+    }
+}
