@@ -38,7 +38,10 @@ sealed class Sandbox : IDisposable
     internal string LocalData(params string[] parts) => System.IO.Path.Combine(new[] { Path("local") }.Concat(parts).ToArray());
     internal string Opened => File.Exists(Path("opened.txt")) ? File.ReadAllText(Path("opened.txt")) : "";
 
-    internal Session Start(string program, params string[] arguments)
+    internal Session Start(string program, params string[] arguments) => StartWithDesktop(program, null, arguments);
+
+    /// <summary>Starts a program; desktop, when given, is a desktop folder for Mono to report.</summary>
+    internal Session StartWithDesktop(string program, string desktop, params string[] arguments)
     {
         var start = new ProcessStartInfo(System.IO.Path.Combine(Built.Root, "stubs", "run"),
             string.Join(" ", new[] { program }.Concat(arguments).Select(argument => "\"" + argument + "\"")))
@@ -50,6 +53,7 @@ sealed class Sandbox : IDisposable
         start.EnvironmentVariables["LOCALAPPDATA"] = Path("local");
         start.EnvironmentVariables["TMPDIR"] = Path("tmp");
         start.EnvironmentVariables["BROWSER"] = Path("browser");
+        if (desktop != null) start.EnvironmentVariables["XDG_DESKTOP_DIR"] = desktop;
         var session = new Session(Process.Start(start));
         sessions.Add(session);
         return session;
@@ -95,10 +99,10 @@ sealed class Session : IDisposable
 
     internal string[] Lines { get { lock (lines) return lines.ToArray(); } }
 
-    /// <summary>Waits for an output line that starts with prefix and returns it.</summary>
-    internal string WaitFor(string prefix, int seconds = 60)
+    /// <summary>Waits for an output line that starts with prefix (and holds part) and returns it.</summary>
+    internal string WaitFor(string prefix, string part = "", int seconds = 60)
     {
-        var line = Poll(() => Lines.FirstOrDefault(candidate => candidate.StartsWith(prefix, StringComparison.Ordinal)), seconds);
+        var line = Poll(() => Lines.FirstOrDefault(candidate => candidate.StartsWith(prefix, StringComparison.Ordinal) && candidate.Contains(part)), seconds);
         Assert.True(line != null, "no line starting with " + prefix + " in:\n" + string.Join("\n", Lines));
         return line;
     }
@@ -114,6 +118,17 @@ sealed class Session : IDisposable
         Assert.True(Process.WaitForExit(seconds * 1000), "still running");
         Process.WaitForExit();
         return Process.ExitCode;
+    }
+
+    /// <summary>Runs xdotool against the test display and returns what it prints.</summary>
+    internal static string X(string arguments)
+    {
+        using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+        {
+            var output = xdotool.StandardOutput.ReadToEnd();
+            xdotool.WaitForExit();
+            return output;
+        }
     }
 
     internal static T Poll<T>(Func<T> find, int seconds)
