@@ -16,6 +16,8 @@ static class Built
     internal static string DeviceKey => Path.Combine(Root, "004_part", "bin", "Debug", "Braderex-DeviceKey.exe");
     internal static string Payload(string file) => File.ReadAllText(Path.Combine(Root, "003_part", "obj", "Debug", "payload", file)).Trim();
     internal static string Build => Payload("build-id.txt");
+    internal static string NewerSetup => Path.Combine(Root, "003_part", "bin", "Newer", "Braderex-Studio-Setup.exe");
+    internal static string NewerBuild => File.ReadAllText(Path.Combine(Root, "003_part", "obj", "Newer", "payload", "build-id.txt")).Trim();
 }
 
 /// <summary>
@@ -97,6 +99,15 @@ sealed class Session : IDisposable
         process.BeginErrorReadLine();
     }
 
+    /// <summary>Starts node on a script with arguments, and waits for the line that tells its port.</summary>
+    internal static Session Node(string script, params string[] arguments)
+    {
+        var node = new Session(Process.Start(new ProcessStartInfo("node", string.Join(" ", new[] { script }.Concat(arguments).Select(argument => "\"" + argument + "\"")))
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true }));
+        node.WaitFor("UPDATE_SERVICE_PORT=", seconds: 20);
+        return node;
+    }
+
     internal string[] Lines { get { lock (lines) return lines.ToArray(); } }
 
     /// <summary>Waits for an output line that starts with prefix (and holds part) and returns it.</summary>
@@ -115,8 +126,8 @@ sealed class Session : IDisposable
 
     internal int Exit(int seconds)
     {
+        // Only the bounded wait: a program it started may hold the output open.
         Assert.True(Process.WaitForExit(seconds * 1000), "still running");
-        Process.WaitForExit();
         return Process.ExitCode;
     }
 
