@@ -142,6 +142,27 @@ sealed class Session : IDisposable
         }
     }
 
+    /// <summary>Visible windows as "id name" lines (names compared here: xdotool takes no Cyrillic from Mono).</summary>
+    internal static string[] Windows()
+    {
+        var start = new ProcessStartInfo("sh", "-c 'for w in $(xdotool search --onlyvisible --name .); do echo \"$w $(xdotool getwindowname $w)\"; done'")
+            { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 };
+        using (var shell = Process.Start(start))
+        {
+            var output = shell.StandardOutput.ReadToEnd();
+            shell.WaitForExit();
+            return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+    }
+
+    /// <summary>Waits for a visible window of that name and returns its id.</summary>
+    internal static string Window(string name, int seconds = 60)
+    {
+        var window = Poll(() => Windows().FirstOrDefault(line => line.Substring(line.IndexOf(' ') + 1) == name), seconds);
+        Assert.True(window != null, "no window " + name + " in:\n" + string.Join("\n", Windows()));
+        return window.Split(' ')[0];
+    }
+
     internal static T Poll<T>(Func<T> find, int seconds)
     {
         var clock = Stopwatch.StartNew();

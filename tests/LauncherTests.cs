@@ -97,8 +97,8 @@ public class LauncherTests
 
                 launcher.Send("queue-notice:0:1");
                 launcher.Send("queue-notice:12:40");
-                Assert.True(Session.Eventually(() => Session.X("search --onlyvisible --name \" 12[.] .* 40[.]$\"").Length > 0), "no balloon");
-                Assert.Equal("", Session.X("search --name \" 0[.] .* 1[.]$\""));
+                Session.Window("Сервер 12. Ваше место — 40.");
+                Assert.DoesNotContain(Session.Windows(), line => line.Contains("Сервер 0."));
 
                 launcher.Send("close");
                 Assert.Equal(0, launcher.Exit(30));
