@@ -62,6 +62,18 @@ public class WizardTests
             Assert.True(File.Exists(Path.Combine(target, Built.Build, "Braderex Studio.exe")));
             Assert.True(File.Exists(Path.Combine(target, "Uninstall Braderex Studio.exe")));
             Assert.Equal(game, File.ReadAllText(Path.Combine(target, ".game-path.txt")));
+
+            // Again into the same folder: the saved game folder holds the game, so its page is skipped.
+            using (var setup = sandbox.Start(Built.Setup))
+            {
+                var window = Session.Window(Title);
+                Session.X("windowactivate --sync " + window);
+                Session.X("key Return");
+                Session.Window("Папка установки");
+                Enter(window, target);
+                // One Next from the launcher folder reaches the end only when the game page is skipped.
+                Session.Window("Установка завершена");
+            }
         }
     }
 }
