@@ -68,9 +68,9 @@ sealed class Sandbox : IDisposable
     }
 
     /// <summary>Installs the payload with Setup --update into a new installation folder.</summary>
-    internal string Install(string name = "Braderex Studio")
+    internal string Install()
     {
-        var installation = Path(name);
+        var installation = Path("Braderex Studio");
         System.IO.Directory.CreateDirectory(installation);
         Assert.Equal(0, Run(Built.Setup, "--update", installation, Built.Build));
         return installation;

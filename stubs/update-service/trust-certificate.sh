@@ -9,4 +9,6 @@ if [ ! -f tls/cert.pem ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
     -addext subjectAltName=DNS:localhost -keyout tls/key.pem -out tls/cert.pem 2>/dev/null
 fi
-cert-sync --quiet tls/cert.pem
+# cert-sync makes Mono's store hold exactly the bundle it is given: the system's CAs and this one.
+cat /etc/ssl/certs/ca-certificates.crt tls/cert.pem > tls/bundle.pem
+cert-sync --quiet tls/bundle.pem
