@@ -14,7 +14,8 @@ public class UpdateTests
 
     static UpdateTests()
     {
-        using (var trust = Process.Start(Path.Combine(Built.Root, "stubs", "update-service", "trust-certificate.sh"))) trust.WaitForExit();
+        using (var trust = Process.Start(new ProcessStartInfo(Path.Combine(Built.Root, "stubs", "update-service", "trust-certificate.sh")) { UseShellExecute = false }))
+            trust.WaitForExit();
     }
 
     static Session Serve(string script, string setup, string version, string build, params string[] more) =>
