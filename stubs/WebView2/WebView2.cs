@@ -35,25 +35,23 @@ namespace Microsoft.Web.WebView2.WinForms
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2WebResourceContext { All, Document }
+    public enum CoreWebView2WebResourceContext { Document }
 
     public class CoreWebView2Environment
     {
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
         {
-            Directory.CreateDirectory(userDataFolder);
             return Task.FromResult(new CoreWebView2Environment());
         }
 
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
         {
-            return new CoreWebView2WebResourceResponse { Content = content, StatusCode = statusCode };
+            return new CoreWebView2WebResourceResponse { StatusCode = statusCode };
         }
     }
 
     public class CoreWebView2WebResourceResponse
     {
-        public Stream Content { get; internal set; }
         public int StatusCode { get; internal set; }
     }
 

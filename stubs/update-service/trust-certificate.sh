@@ -10,5 +10,7 @@ if [ ! -f tls/cert.pem ]; then
     -addext subjectAltName=DNS:localhost -keyout tls/key.pem -out tls/cert.pem 2>/dev/null
 fi
 # cert-sync makes Mono's store hold exactly the bundle it is given: the system's CAs and this one.
+# A stale certificate of the same subject (another checkout's) only leaves in a sync of its own.
 cat /etc/ssl/certs/ca-certificates.crt tls/cert.pem > tls/bundle.pem
+cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 cert-sync --quiet tls/bundle.pem
