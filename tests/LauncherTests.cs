@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 /// <summary>The installed launcher, started by stubs/run under Xvfb and driven through the WebView2 stand-in.</summary>
@@ -56,6 +57,28 @@ public class LauncherTests
 
             using (var launcher = sandbox.Start(Launcher(installation), "--v2"))
                 Assert.Equal(port, Page(launcher, "/launcher-v2?").Port);
+        }
+    }
+
+    [Fact]
+    public void RetryAfterAFailedFirstLoadOpensThePage()
+    {
+        using (var sandbox = new Sandbox())
+        {
+            var installation = sandbox.Install();
+            var node = Path.Combine(installation, Built.Build, "runtime", "node.exe");
+            File.Move(node, node + ".away");
+            using (var launcher = sandbox.Start(Launcher(installation)))
+            {
+                // No service is started without node.exe, so the first page load fails after the
+                // WebView is set up; with the service back, retry opens the page.
+                launcher.WaitFor("failed http://127.0.0.1:", "/launcher?");
+                File.Move(node + ".away", node);
+                Thread.Sleep(1000);
+                Session.X("mousemove --window " + Session.Window("Braderex Studio") + " 141 195 click 1");
+                Page(launcher);
+                Assert.False(File.Exists(Path.Combine(installation, Built.Build, "startup-error.txt")));
+            }
         }
     }
 

@@ -574,7 +574,8 @@ sealed class Launcher : Form
             // Started before environment creation so that a hang there also ends in the error view
             // after 24 seconds.
             startupDeadline.Start();
-            var environment = await CoreWebView2Environment.CreateAsync(null, data);
+            // A retry keeps the environment the view was initialised with, which it alone accepts.
+            var environment = view.CoreWebView2?.Environment ?? await CoreWebView2Environment.CreateAsync(null, data);
             await view.EnsureCoreWebView2Async(environment);
             var core = view.CoreWebView2;
             var importedPreferences = ReadPreferences();

@@ -5,7 +5,8 @@
  * matches or else from an HTTP GET, and raises NavigationCompleted. Each line on standard input
  * stands for what a page loaded over HTTP posts (WebMessageReceived, with that page as Source);
  * "navigate <url>" and "new-window <url>" stand for the page following or opening a link. Loaded
- * addresses and posted messages go to standard output as "loaded <url>" and "message <text>".
+ * and failed addresses and posted messages go to standard output as "loaded <url>", "failed <url>"
+ * and "message <text>"; an initialised view refuses a second, different environment.
  */
 using System;
 using System.Collections.Generic;
@@ -28,6 +29,8 @@ namespace Microsoft.Web.WebView2.WinForms
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(environment, SynchronizationContext.Current);
+            // As the real control does, an initialised view refuses a different environment.
+            else if (environment != null && environment != CoreWebView2.Environment) throw new ArgumentException("The WebView is already initialised with another environment.", nameof(environment));
             return Task.CompletedTask;
         }
     }
@@ -144,7 +147,8 @@ namespace Microsoft.Web.WebView2.Core
                 catch (HttpRequestException) { status = 0; }
             }
             var success = status >= 200 && status < 300;
-            if (success)
+            if (!success) Print("failed " + uri);
+            else
             {
                 Print("loaded " + uri);
                 // Only a page the service delivered over HTTP would run the script that posts.
