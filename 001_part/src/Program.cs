@@ -92,33 +92,33 @@ internal static class Uninstall {
         try { using (Process owner = Process.GetProcessById(parent)) if (!owner.WaitForExit(
                     10000)) return 1; }
         catch (ArgumentException) { }
-        bool vpnRemoved;
+        bool allRemoved;
         // Setup is taken first, with up to 15 seconds of waiting for an update to finish; an
         // abandoned mutex is still owned after the exception, so it counts as acquired.
-        using (Mutex Setup = new Mutex(false, InstallationLock.Name(target.FullName, "Setup"))) {
-            try { if (!Setup.WaitOne(TimeSpan.FromSeconds(15))) throw new IOException(
+        using (Mutex setup = new Mutex(false, InstallationLock.Name(target.FullName, "Setup"))) {
+            try { if (!setup.WaitOne(TimeSpan.FromSeconds(15))) throw new IOException(
                 "Дождитесь завершения обновления лаунчера."); }
             catch (AbandonedMutexException) { }
             try {
-        using (Mutex Launcher = new Mutex(false, InstallationLock.Name(target.FullName, "Launcher"))) {
+        using (Mutex launcher = new Mutex(false, InstallationLock.Name(target.FullName, "Launcher"))) {
             // A zero timeout fails at once while the launcher holds its mutex, which stops removal
             // with a request to close it.
-            try { if (!Launcher.WaitOne(0)) throw new IOException(
+            try { if (!launcher.WaitOne(0)) throw new IOException(
                 "Закройте Braderex Studio и повторите удаление."); }
             catch (AbandonedMutexException) { }
             try {
                 // Builds go first, then shortcuts and registry entry, then the installed
                 // uninstaller, all while both mutexes are held.
-                vpnRemoved = VersionCleanup.RemoveInstalledBuilds(target.FullName);
+                allRemoved = VersionCleanup.RemoveInstalledBuilds(target.FullName);
                 UninstallRegistration.Remove(target.FullName);
                 File.Delete(installed);
-            } finally { Launcher.ReleaseMutex(); }
+            } finally { launcher.ReleaseMutex(); }
         }
-            } finally { Setup.ReleaseMutex(); }
+            } finally { setup.ReleaseMutex(); }
         }
         // The result of RemoveInstalledBuilds picks the message; false gives the wording that says
         // folders with changed files were kept.
-        if (!quiet) MessageBox.Show(vpnRemoved ? "Braderex Studio удалён. Настройки и личная музыка сохранены."
+        if (!quiet) MessageBox.Show(allRemoved ? "Braderex Studio удалён. Настройки и личная музыка сохранены."
             : "Braderex Studio удалён. Папки с изменёнными файлами, настройки и личная музыка сохранены.", Title);
         return 0;
     }

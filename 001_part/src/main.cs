@@ -189,14 +189,14 @@ static class VersionCleanup {
         // removal, for example while the game runs or when a launcher owns the build.
         running = RunningDirectories("node");
         if (builds.Any(build => running.Contains(build.Directory.FullName))) throw new System.IO.IOException("Дождитесь завершения игры и повторите удаление.");
-        var preserved = true;
+        var allRemoved = true;
         foreach (var build in builds) {
             // Each delete is unguarded, so an IO error reaches the caller after the earlier builds
             // are already gone.
             if (MatchesInventory(build.Directory, legacy)) build.Directory.Delete(true);
-            else preserved = false;
+            else allRemoved = false;
         }
-        return preserved;
+        return allRemoved;
     }
 
     static bool GameIsRunning() {

@@ -460,8 +460,8 @@ internal static class Setup {
             if (Directory.Exists(installed)) {
                 if ((File.GetAttributes(installed) & FileAttributes.ReparsePoint) != 0)
                     throw new InvalidDataException("Папка версии перенаправлена.");
-                string marker = Path.Combine(installed, "installed-files.txt");
-                if (File.Exists(marker) && File.ReadAllText(marker) !=
+                string manifest = Path.Combine(installed, "installed-files.txt");
+                if (File.Exists(manifest) && File.ReadAllText(manifest) !=
                     File.ReadAllText(Path.Combine(staging, "installed-files.txt")))
                     throw new InvalidDataException("Этот идентификатор уже занят другой сборкой.");
                 try { VerifyInstalled(installed, build, expectedVersion); }

@@ -407,27 +407,27 @@ sealed class Launcher : Form
     /// </summary>
     Launcher()
     {
-        var paletteFile = ReadPalette();
-        if (String.IsNullOrEmpty(paletteFile))
+        var palette = ReadPalette();
+        if (String.IsNullOrEmpty(palette))
         {
             // A regex rather than a JSON parser takes the first "palette": "name" pair with a
             // lowercase name; {"palette":"mint"} yields mint, while a name ValidPalette rejects
             // falls back to vice.
             var match = Regex.Match(ReadPreferences() ?? "", "\"palette\"\\s*:\\s*\"([a-z]+)\"");
-            paletteFile = match.Success && ValidPalette(match.Groups[1].Value) ? match.Groups[1].Value : "vice";
+            palette = match.Success && ValidPalette(match.Groups[1].Value) ? match.Groups[1].Value : "vice";
         }
-        var vice = paletteFile == "vice"; var accent = StartupAccent(paletteFile);
+        var vice = palette == "vice"; var accent = StartupAccent(palette);
         splash.Vice = vice;
         updateProgress.BackColor = vice ? Color.FromArgb(78, 51, 79) : Color.FromArgb(49, 55, 66);
         updateProgress.ForeColor = vice ? Color.FromArgb(255, 220, 155) : ControlPaint.Light(accent);
         updateProgress.EndColor = vice ? Color.FromArgb(210, 164, 255) : accent;
-        var fontFamily = "Bahnschrift"; string loadedFont = Path.Combine(RuntimeDirectory(AppDomain.CurrentDomain.BaseDirectory), "public", "fonts", "GtaArtDeco-Regular.ttf");
+        var fontFamily = "Bahnschrift"; string fontFile = Path.Combine(RuntimeDirectory(AppDomain.CurrentDomain.BaseDirectory), "public", "fonts", "GtaArtDeco-Regular.ttf");
         // The private font is registered only for the vice palette, only if the file exists and
         // only if registration returns nonzero; the Disposed handler removes that registration
         // with the same flag.
-        if (vice && File.Exists(loadedFont) && AddFontResourceEx(loadedFont, 0x10, IntPtr.Zero) != 0)
+        if (vice && File.Exists(fontFile) && AddFontResourceEx(fontFile, 0x10, IntPtr.Zero) != 0)
         {
-            fontFamily = "GTAArtDeco"; Disposed += delegate { RemoveFontResourceEx(loadedFont, 0x10, IntPtr.Zero); };
+            fontFamily = "GTAArtDeco"; Disposed += delegate { RemoveFontResourceEx(fontFile, 0x10, IntPtr.Zero); };
         }
         Font = new Font(fontFamily, 9F);
         Text = "Braderex Studio";
@@ -492,8 +492,8 @@ sealed class Launcher : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        int value = 2; DwmSetWindowAttribute(Handle, 33, ref value, sizeof(int));
-        int mica = -2; DwmSetWindowAttribute(Handle, 34, ref mica, sizeof(int));
+        int cornerPreference = 2; DwmSetWindowAttribute(Handle, 33, ref cornerPreference, sizeof(int));
+        int borderColor = -2; DwmSetWindowAttribute(Handle, 34, ref borderColor, sizeof(int));
     }
 
     /// <summary>
@@ -566,11 +566,11 @@ sealed class Launcher : Form
             startupStatus.Text = "Запускаем лаунчер…";
             await EnsureLocalService();
             var directory = AppDomain.CurrentDomain.BaseDirectory;
-            bool useV8Runtime = File.Exists(Path.Combine(RuntimeDirectory(directory), "node.exe"));
-            // useV8Runtime is true when RuntimeDirectory finds node.exe, either in runtime or in
+            bool hasNodeRuntime = File.Exists(Path.Combine(RuntimeDirectory(directory), "node.exe"));
+            // hasNodeRuntime is true when RuntimeDirectory finds node.exe, either in runtime or in
             // the build folder itself. In that case the user data folder is ../WebView at the
             // installation root; otherwise it is WebView inside the build.
-            var data = Path.GetFullPath(Path.Combine(directory, useV8Runtime ? "../WebView" : "WebView"));
+            var data = Path.GetFullPath(Path.Combine(directory, hasNodeRuntime ? "../WebView" : "WebView"));
             // Started before environment creation so that a hang there also ends in the error view
             // after 24 seconds.
             startupDeadline.Start();
@@ -578,12 +578,12 @@ sealed class Launcher : Form
             var environment = view.CoreWebView2?.Environment ?? await CoreWebView2Environment.CreateAsync(null, data);
             await view.EnsureCoreWebView2Async(environment);
             var core = view.CoreWebView2;
-            var importedPreferences = ReadPreferences();
+            var savedPreferences = ReadPreferences();
             // Preferences come from the file when it has content; otherwise ImportOldPreferences
             // runs, but only on first configuration. The import must happen before the handlers
             // below are attached, because Navigate would cancel its import pages. Both sources
             // yield &preferences=... parameters ready to append.
-            var localStorage = !String.IsNullOrEmpty(importedPreferences) ? "&preferences=" + Uri.EscapeDataString(importedPreferences) : !webViewConfigured ? await ImportOldPreferences(core) : "";
+            var localStorage = !String.IsNullOrEmpty(savedPreferences) ? "&preferences=" + Uri.EscapeDataString(savedPreferences) : !webViewConfigured ? await ImportOldPreferences(core) : "";
             var script = localStorage;
             // Runs once per form, because Initialize can rerun after a retry and attaching again
             // would duplicate every handler.
@@ -1135,10 +1135,10 @@ sealed class Launcher : Form
             // Candidate build folders have 16 lowercase hex names and contain one of the three
             // launcher executables; the eight newest by write time each contribute their saved
             // port, or build port when none is saved, plus their build port.
-            var installations = new DirectoryInfo(Installation).EnumerateDirectories().Where(folder => Regex.IsMatch(folder.Name, "^[a-f0-9]{16}$") && (File.Exists(Path.Combine(folder.FullName, "Workshop.exe")) || File.Exists(Path.Combine(folder.FullName, "Braderex Studio.exe")) || File.Exists(Path.Combine(folder.FullName, "EM" + " Studio.exe")))).OrderByDescending(folder => folder.LastWriteTimeUtc).Take(8).SelectMany(folder => { int[] ports = { SavedLocalPort(folder.FullName) ?? BuildPort(folder.Name), BuildPort(folder.Name) }; return ports; });
+            var ports = new DirectoryInfo(Installation).EnumerateDirectories().Where(folder => Regex.IsMatch(folder.Name, "^[a-f0-9]{16}$") && (File.Exists(Path.Combine(folder.FullName, "Workshop.exe")) || File.Exists(Path.Combine(folder.FullName, "Braderex Studio.exe")) || File.Exists(Path.Combine(folder.FullName, "EM" + " Studio.exe")))).OrderByDescending(folder => folder.LastWriteTimeUtc).Take(8).SelectMany(folder => { int[] both = { SavedLocalPort(folder.FullName) ?? BuildPort(folder.Name), BuildPort(folder.Name) }; return both; });
             // Distinct keeps first-occurrence order, and the fixed 4178 comes last; two folders
             // without saved ports give three navigations, each waiting up to 900 ms.
-            foreach (var port in installations.Concat(new[] { 4178 }).Distinct())
+            foreach (var port in ports.Concat(new[] { 4178 }).Distinct())
             {
                 var imported = await ReadPreferencesFromOrigin(core, "http://127.0.0.1:" + port);
                 // Empty results and results longer than 2048 characters are dropped; each accepted
