@@ -175,8 +175,7 @@ internal static class UninstallRegistration {
                     Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Programs }) {
                 string root = Environment.GetFolderPath(folder);
                 if (string.IsNullOrEmpty(root)) continue;
-                string[] names = new string[] { "Braderex Studio", "EM Studio", "Hassle Workshop" };
-                foreach (string name in names) {
+                foreach (string name in new string[] { "Braderex Studio", "EM Studio", "Hassle Workshop" }) {
                     string shortcut = Path.Combine(root, name + ".lnk");
                     // Shortcuts with these names are deleted only if they point into this install
                     // directory.

@@ -83,7 +83,7 @@ static class VersionCleanup {
                 }
                 // The old folder is removed only once it is empty; a single skipped build keeps it
                 // in place.
-                if (!System.Linq.Enumerable.Any(source.EnumerateFileSystemInfos())) source.Delete();
+                if (!source.EnumerateFileSystemInfos().Any()) source.Delete();
             }
             catch (System.IO.IOException) { }
             catch (System.UnauthorizedAccessException) { }
@@ -141,11 +141,11 @@ static class VersionCleanup {
         var active = InstalledBuild(current);
         if (active == null || !active.Loaded) return;
         // Exact dotted-version precedence; load time breaks equal revision ties.
-        var older = System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(root.EnumerateDirectories(), InstalledBuild), build => build != null && build.Version < active.Version).OrderByDescending(build => build.Version).ThenByDescending(build => build.LoadedAt).ToArray();
+        var older = root.EnumerateDirectories().Select(InstalledBuild).Where(build => build != null && build.Version < active.Version).OrderByDescending(build => build.Version).ThenByDescending(build => build.LoadedAt).ToArray();
         // The fallback is the newest older build that has loaded, or else the newest older build.
         // With older versions 1.2 (not loaded) and 1.1 (loaded), 1.1 is kept and 1.2 may be
         // deleted.
-        var preserved = System.Linq.Enumerable.FirstOrDefault(older, build => build.Loaded) ?? System.Linq.Enumerable.FirstOrDefault(older);
+        var preserved = older.FirstOrDefault(build => build.Loaded) ?? older.FirstOrDefault();
         var legacy = LegacyInventory();
         // Orphaned services are stopped before the running scan, so folders whose node processes
         // were just killed no longer count as running.
@@ -182,7 +182,7 @@ static class VersionCleanup {
         // Compares each process folder with the root, so only launchers running from a build
         // directly under this installation block removal.
         if (running.Any(directory => IsChild(root, new System.IO.DirectoryInfo(directory)))) throw new System.IO.IOException("Закройте Braderex Studio и повторите удаление.");
-        var builds = System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(root.EnumerateDirectories(), InstalledBuild), build => build != null).ToArray();
+        var builds = root.EnumerateDirectories().Select(InstalledBuild).Where(build => build != null).ToArray();
         var legacy = LegacyInventory();
         StopOrphanedServices(builds, legacy);
         // node is scanned again after StopOrphanedServices, so only processes it left alive block
@@ -319,7 +319,7 @@ static class VersionCleanup {
             // Rooted paths, empty, "." or ".." segments, invalid name characters and duplicates
             // that differ only in case all reject the build, so no entry can point outside the
             // folder.
-            if (System.IO.Path.IsPathRooted(relative) || System.Linq.Enumerable.Any(relative.Split(System.IO.Path.DirectorySeparatorChar), part => part.Length == 0 || part == "." || part == ".." || part.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0) || expected.ContainsKey(relative)) return false;
+            if (System.IO.Path.IsPathRooted(relative) || relative.Split(System.IO.Path.DirectorySeparatorChar).Any(part => part.Length == 0 || part == "." || part == ".." || part.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0) || expected.ContainsKey(relative)) return false;
             expected.Add(relative, line.Substring(0, 64));
             // Records every ancestor folder as allowed; for example "runtime/lib/a.js" adds
             // runtime\lib and runtime.

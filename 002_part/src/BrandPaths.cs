@@ -117,7 +117,7 @@ internal static class BrandPaths
                 if (File.Exists(from)) File.Move(from, to);
                 else Directory.Move(from, to);
             }
-            catch (System.IO.IOException)
+            catch (IOException)
             {
                 // WebView storage and the media cache are derived; another
                 // process may be using a transient file without invalidating

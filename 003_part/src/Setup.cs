@@ -180,11 +180,10 @@ internal static class Setup {
             // The same text box is reused for the game folder on step 2. This copy lets Back
             // restore the launcher path.
             launcherFolder = folder.Text;
-            Action showStep = null;
             // Redraws everything from step alone. Step 3 disables Next and Cancel, the folder box
             // and Browse appear on steps 1 and 2, and the open-after-install box appears only on
             // step 4.
-            showStep = delegate {
+            Action showStep = delegate {
                 title.Text = new[] {"Добро пожаловать", "Папка установки", "Папка игры", "Установка", "Установка завершена"}[step];
                 description.Text = new[] {
                     "Мастер установит лаунчер Braderex Studio и добавит ярлыки на рабочий стол и в меню «Пуск».",
@@ -534,8 +533,7 @@ internal static class Setup {
         if (string.IsNullOrWhiteSpace(programs) && string.IsNullOrWhiteSpace(desktop)) return;
         string executable = Path.Combine(installed, "Braderex Studio.exe");
         var originals = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell", true);
-        dynamic shell = Activator.CreateInstance(shellType);
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true));
         try {
             foreach (string directory in new[] {programs, desktop}) {
                 if (string.IsNullOrWhiteSpace(directory)) continue;

@@ -51,8 +51,7 @@ internal static class UninstallRegistration
     internal static void Remove(string directory)
     {
         // Passing true makes this throw if the ProgID is not registered.
-        Type type = Type.GetTypeFromProgID("WScript.Shell", true);
-        dynamic shell = Activator.CreateInstance(type);
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true));
         try
         {
             foreach (Environment.SpecialFolder folderKind in new[] { Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Programs })

@@ -583,8 +583,7 @@ sealed class Launcher : Form
             // runs, but only on first configuration. The import must happen before the handlers
             // below are attached, because Navigate would cancel its import pages. Both sources
             // yield &preferences=... parameters ready to append.
-            var localStorage = !String.IsNullOrEmpty(savedPreferences) ? "&preferences=" + Uri.EscapeDataString(savedPreferences) : !webViewConfigured ? await ImportOldPreferences(core) : "";
-            var script = localStorage;
+            var preferences = !String.IsNullOrEmpty(savedPreferences) ? "&preferences=" + Uri.EscapeDataString(savedPreferences) : !webViewConfigured ? await ImportOldPreferences(core) : "";
             // Runs once per form, because Initialize can rerun after a retry and attaching again
             // would duplicate every handler.
             if (!webViewConfigured)
@@ -613,7 +612,7 @@ sealed class Launcher : Form
             // ?theme=mint&launcherUpdate=1&launcherUpdateStatus=rollback&preferences=…. theme is
             // empty when no valid palette file exists, and the status words come from a fixed set
             // and are sent unescaped, while preferences and referral are escaped.
-            core.Navigate(Origin + path + "?theme=" + ReadPalette() + (updateAvailable ? "&launcherUpdate=1" : "") + (updateFailure == null ? "" : "&launcherUpdateStatus=" + updateFailure) + script + (referral.Length == 0 ? "" : "&referral=" + Uri.EscapeDataString(referral)));
+            core.Navigate(Origin + path + "?theme=" + ReadPalette() + (updateAvailable ? "&launcherUpdate=1" : "") + (updateFailure == null ? "" : "&launcherUpdateStatus=" + updateFailure) + preferences + (referral.Length == 0 ? "" : "&referral=" + Uri.EscapeDataString(referral)));
         }
         catch (Exception error) { try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "startup-error.txt"), error.ToString()); } catch (IOException) { } catch (UnauthorizedAccessException) { } ShowStartupError(); }
         finally { startupInProgress = false; }
@@ -1135,7 +1134,7 @@ sealed class Launcher : Form
             // Candidate build folders have 16 lowercase hex names and contain one of the three
             // launcher executables; the eight newest by write time each contribute their saved
             // port, or build port when none is saved, plus their build port.
-            var ports = new DirectoryInfo(Installation).EnumerateDirectories().Where(folder => Regex.IsMatch(folder.Name, "^[a-f0-9]{16}$") && (File.Exists(Path.Combine(folder.FullName, "Workshop.exe")) || File.Exists(Path.Combine(folder.FullName, "Braderex Studio.exe")) || File.Exists(Path.Combine(folder.FullName, "EM" + " Studio.exe")))).OrderByDescending(folder => folder.LastWriteTimeUtc).Take(8).SelectMany(folder => { int[] both = { SavedLocalPort(folder.FullName) ?? BuildPort(folder.Name), BuildPort(folder.Name) }; return both; });
+            var ports = new DirectoryInfo(Installation).EnumerateDirectories().Where(folder => Regex.IsMatch(folder.Name, "^[a-f0-9]{16}$") && (File.Exists(Path.Combine(folder.FullName, "Workshop.exe")) || File.Exists(Path.Combine(folder.FullName, "Braderex Studio.exe")) || File.Exists(Path.Combine(folder.FullName, "EM" + " Studio.exe")))).OrderByDescending(folder => folder.LastWriteTimeUtc).Take(8).SelectMany(folder => new[] { SavedLocalPort(folder.FullName) ?? BuildPort(folder.Name), BuildPort(folder.Name) });
             // Distinct keeps first-occurrence order, and the fixed 4178 comes last; two folders
             // without saved ports give three navigations, each waiting up to 900 ms.
             foreach (var port in ports.Concat(new[] { 4178 }).Distinct())

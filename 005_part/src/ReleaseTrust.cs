@@ -68,8 +68,7 @@ internal static class ReleaseTrust {
   /// empty array.
   /// </summary>
   private static string[] Values(string prefix) {
-    var assembly=Assembly.GetExecutingAssembly();
-    using (var stream=assembly.GetManifestResourceStream("EMStudioReleaseTrust"))
+    using (var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("EMStudioReleaseTrust"))
      {
       if (stream==null) return new string[0];
       using (var reader=new StreamReader(stream, Encoding.ASCII))
