@@ -44,7 +44,7 @@ internal static class Uninstall {
         // Start goes on only when the running file has the installed uninstaller's name, so a
         // renamed copy returns 1.
         if (!string.Equals(Path.GetFileName(Application.ExecutablePath),
-                "Uninstall Braderex Studio.exe", StringComparison.OrdinalIgnoreCase)) return 1;
+                UninstallRegistration.Executable, StringComparison.OrdinalIgnoreCase)) return 1;
         string directory = Path.GetDirectoryName(Application.ExecutablePath);
         if (!quiet && MessageBox.Show(
                 "Удалить лаунчер Braderex Studio? Настройки и личная музыка сохранятся.",
@@ -53,7 +53,7 @@ internal static class Uninstall {
         // is what Remove later checks for.
         string temporary = Path.Combine(Path.GetTempPath(), TemporaryPrefix + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(temporary);
-        string copy = Path.Combine(temporary, "Uninstall Braderex Studio.exe");
+        string copy = Path.Combine(temporary, UninstallRegistration.Executable);
         File.Copy(Application.ExecutablePath, copy);
         using (Process current = Process.GetCurrentProcess()) {
             ProcessStartInfo start = new ProcessStartInfo(copy,

@@ -74,8 +74,8 @@ internal static class Setup {
                 // the current one.
                 bool legacyEmSource = args[0] == "--update-em" && Directory.Exists(source) &&
                     Array.Exists(Directory.GetDirectories(source), folder =>
-                        ValidBuild(Path.GetFileName(folder)) && File.Exists(Path.Combine(folder, "EM Studio.exe")) &&
-                        !File.Exists(Path.Combine(folder, "Braderex Studio.exe")));
+                        ValidBuild(Path.GetFileName(folder)) && File.Exists(Path.Combine(folder, BrandPaths.PreviousExecutable)) &&
+                        !File.Exists(Path.Combine(folder, BrandPaths.Executable)));
                 using (Mutex mutex = new Mutex(false, InstallationLock.Name(target, "Setup"))) {
                     try {
                         // A timeout after two minutes exits with 1. AbandonedMutexException means
@@ -97,7 +97,7 @@ internal static class Setup {
                             string committedDirectory = Path.Combine(target, args[2]);
                             VerifyInstalled(committedDirectory, args[2], expectedVersion);
                             UpdateShortcuts(committedDirectory, target, source, programs, desktop);
-                            InstallUninstaller(target, Path.Combine(committedDirectory, "Braderex Studio.exe"), programs, desktop);
+                            InstallUninstaller(target, Path.Combine(committedDirectory, BrandPaths.Executable), programs, desktop);
                             VersionCleanup.AfterSuccessfulStartup(target, committedDirectory);
                         } else {
                             // The payload's own build id must equal args[2], otherwise Install
@@ -113,7 +113,7 @@ internal static class Setup {
                         if (args[0] == "--update" || legacyEmSource) {
                             string sourceDirectory = Path.Combine(source, args[2]);
                             Directory.CreateDirectory(sourceDirectory);
-                            string bridge = Path.Combine(sourceDirectory, legacyEmSource ? "EM Studio.exe" : "Workshop.exe");
+                            string bridge = Path.Combine(sourceDirectory, legacyEmSource ? BrandPaths.PreviousExecutable : "Workshop.exe");
                             if (!BrandPaths.IsBridge(bridge)) {
                                 using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("EMStudioTransition"))
                                 using (var destination = new FileStream(bridge, FileMode.CreateNew)) resource.CopyTo(destination);
@@ -478,11 +478,11 @@ internal static class Setup {
             // file are left for --commit-update or a full install.
             if (!stageOnly) {
                 UpdateShortcuts(installed, target, source, programs, desktop);
-                InstallUninstaller(target, Path.Combine(installed, "Braderex Studio.exe"), programs, desktop);
+                InstallUninstaller(target, Path.Combine(installed, BrandPaths.Executable), programs, desktop);
                 SaveInstallerReferral(target);
             }
             if (progress != null) progress.Report(100);
-            return Path.Combine(installed, "Braderex Studio.exe");
+            return Path.Combine(installed, BrandPaths.Executable);
         } finally {
             if (Directory.Exists(staging)) Directory.Delete(staging, true);
         }
@@ -493,7 +493,7 @@ internal static class Setup {
         // point is left untouched rather than written through.
         string referral = BrandPaths.ReferralFromInstaller(Application.ExecutablePath);
         if (referral.Length == 0) return;
-        string file = Path.Combine(target, "launcher-referral.txt");
+        string file = Path.Combine(target, BrandPaths.ReferralFile);
         if (File.Exists(file) && (File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0) return;
         string temp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try {
@@ -506,7 +506,7 @@ internal static class Setup {
     }
 
     private static void InstallUninstaller(string target, string launcher, string programs, string desktop) {
-        string destination = Path.Combine(target, "Uninstall Braderex Studio.exe");
+        string destination = Path.Combine(target, UninstallRegistration.Executable);
         string temporary = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";
         if (File.Exists(destination) && (File.GetAttributes(destination) & FileAttributes.ReparsePoint) != 0)
             throw new IOException("Путь программы удаления перенаправлен.");
@@ -531,7 +531,7 @@ internal static class Setup {
     /// </summary>
     private static void UpdateShortcuts(string installed, string target, string source, string programs, string desktop) {
         if (string.IsNullOrWhiteSpace(programs) && string.IsNullOrWhiteSpace(desktop)) return;
-        string executable = Path.Combine(installed, "Braderex Studio.exe");
+        string executable = Path.Combine(installed, BrandPaths.Executable);
         var originals = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true));
         try {

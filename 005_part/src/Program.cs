@@ -149,7 +149,7 @@ sealed class Launcher : Form
     /// </summary>
     static void FinishStagedUpdate(LauncherRelease release, string installer)
     {
-        var candidate = Path.Combine(BrandPaths.Target(Installation), release.Build, "Braderex Studio.exe");
+        var candidate = Path.Combine(BrandPaths.Target(Installation), release.Build, BrandPaths.Executable);
         // A new nonce for each attempt means a marker left by an earlier probe cannot satisfy this
         // wait.
         var nonce = Guid.NewGuid().ToString("N");
@@ -844,7 +844,7 @@ sealed class Launcher : Form
                     // Staging runs the installer off the UI thread; afterwards the staged
                     // executable must exist under BrandPaths.Target for this build.
                     await Task.Run(delegate { RunSetup(temporary, "--stage-update", release); });
-                    var staged = Path.Combine(BrandPaths.Target(Installation), release.Build, "Braderex Studio.exe");
+                    var staged = Path.Combine(BrandPaths.Target(Installation), release.Build, BrandPaths.Executable);
                     if (!File.Exists(staged)) throw new FileNotFoundException();
                     stagedUpdate = release;
                     stagedInstaller = temporary;
